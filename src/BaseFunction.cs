@@ -47,7 +47,7 @@ namespace WPFExcelReport
             }
             catch (Exception e)
             {
-                Tracer.Error(e.Message, e);
+                Tracer.Error(e.StackTrace, e);
                 return new DataSet();
             }
         }
