@@ -71,7 +71,7 @@ namespace WPFExcelReport
                     // 12345 shows as 123.45.
                     m_DeliveryNoteData.DivideBy100(dsResult.Tables[0], Data100Filed);
 
-                    byte[] utf8bytes;
+                    byte[] gb2312Bytes;
 
                     string gb2312String;
 
@@ -88,9 +88,9 @@ namespace WPFExcelReport
                                 // bytes are read again as GB2312. This only gives readable text
                                 // when the stored string holds GB2312 bytes that arrived as
                                 // single-byte characters.
-                                utf8bytes = Encoding.GetEncoding("ISO-8859-1").GetBytes(dr[dc.ColumnName].ToString().Trim());
+                                gb2312Bytes = Encoding.GetEncoding("ISO-8859-1").GetBytes(dr[dc.ColumnName].ToString().Trim());
 
-                                gb2312String = Encoding.GetEncoding("gb2312").GetString(utf8bytes);
+                                gb2312String = Encoding.GetEncoding("gb2312").GetString(gb2312Bytes);
 
                                 dr[dc.ColumnName] = gb2312String;
 
@@ -102,9 +102,9 @@ namespace WPFExcelReport
                             if (dc.ColumnName == "STR")
                             {
 
-                                utf8bytes = Encoding.GetEncoding("ISO-8859-1").GetBytes(dr[dc.ColumnName].ToString().Trim());
+                                gb2312Bytes = Encoding.GetEncoding("ISO-8859-1").GetBytes(dr[dc.ColumnName].ToString().Trim());
 
-                                gb2312String = Encoding.GetEncoding("gb2312").GetString(utf8bytes);
+                                gb2312String = Encoding.GetEncoding("gb2312").GetString(gb2312Bytes);
 
                                 dr[dc.ColumnName] = gb2312String;
 
@@ -112,9 +112,9 @@ namespace WPFExcelReport
                             if (dc.ColumnName == "VKPFARBE")
                             {
 
-                                utf8bytes = Encoding.GetEncoding("ISO-8859-1").GetBytes(dr[dc.ColumnName].ToString().Trim());
+                                gb2312Bytes = Encoding.GetEncoding("ISO-8859-1").GetBytes(dr[dc.ColumnName].ToString().Trim());
 
-                                gb2312String = Encoding.GetEncoding("gb2312").GetString(utf8bytes);
+                                gb2312String = Encoding.GetEncoding("gb2312").GetString(gb2312Bytes);
 
                                 dr[dc.ColumnName] = gb2312String;
 
@@ -406,9 +406,6 @@ namespace WPFExcelReport
     /// </summary>
     public class DeliveryNoteData : BaseFunction
     {
-        byte[] b;
-        string value;
-
         public DeliveryNoteData()
         {
 
@@ -465,6 +462,10 @@ namespace WPFExcelReport
                     dsResult.AcceptChanges();
                 }
 
+                byte[] gb2312Bytes;
+
+                string gb2312String;
+
                 // If the query returned no table, Tables[TableName] is null here and the exception
                 // is logged by the catch below; dsTarget is then returned unchanged.
                 foreach (DataRow dr in dsResult.Tables[TableName].Rows)
@@ -475,21 +476,21 @@ namespace WPFExcelReport
                         if (dc.ColumnName == "WBBTAX")
                         {
                             
-                            b = Encoding.GetEncoding("ISO-8859-1").GetBytes(dr[dc.ColumnName].ToString().Trim());
+                            gb2312Bytes = Encoding.GetEncoding("ISO-8859-1").GetBytes(dr[dc.ColumnName].ToString().Trim());
 
-                            value = Encoding.GetEncoding("gb2312").GetString(b);
+                            gb2312String = Encoding.GetEncoding("gb2312").GetString(gb2312Bytes);
 
-                            dr[dc.ColumnName] = value;
+                            dr[dc.ColumnName] = gb2312String;
 
                         }
                         if (dc.ColumnName == "DES")
                         {
 
-                            b = Encoding.GetEncoding("ISO-8859-1").GetBytes(dr[dc.ColumnName].ToString().Trim());
+                            gb2312Bytes = Encoding.GetEncoding("ISO-8859-1").GetBytes(dr[dc.ColumnName].ToString().Trim());
 
-                            value = Encoding.GetEncoding("gb2312").GetString(b);
+                            gb2312String = Encoding.GetEncoding("gb2312").GetString(gb2312Bytes);
 
-                            dr[dc.ColumnName] = value;
+                            dr[dc.ColumnName] = gb2312String;
 
                         }
                     }
@@ -551,7 +552,7 @@ namespace WPFExcelReport
                     dsResult.AcceptChanges();
                 }
 
-                byte[] utf8bytes;
+                byte[] gb2312Bytes;
 
                 string gb2312String;
 
@@ -565,9 +566,9 @@ namespace WPFExcelReport
                         if (dc.ColumnName != "COLORSD" )
                         {
 
-                            utf8bytes = Encoding.GetEncoding("ISO-8859-1").GetBytes(dr[dc.ColumnName].ToString().Trim());
+                            gb2312Bytes = Encoding.GetEncoding("ISO-8859-1").GetBytes(dr[dc.ColumnName].ToString().Trim());
 
-                            gb2312String = Encoding.GetEncoding("gb2312").GetString(utf8bytes);
+                            gb2312String = Encoding.GetEncoding("gb2312").GetString(gb2312Bytes);
 
                             dr[dc.ColumnName] = gb2312String;
 
@@ -632,7 +633,7 @@ namespace WPFExcelReport
                     dsResult.AcceptChanges();
                 }
 
-                byte[] utf8bytes;
+                byte[] gb2312Bytes;
 
                 string gb2312String;
 
@@ -644,9 +645,9 @@ namespace WPFExcelReport
                         if (dc.ColumnName == "STATUS")
                         {
 
-                            utf8bytes = Encoding.GetEncoding("ISO-8859-1").GetBytes(dr[dc.ColumnName].ToString().Trim());
+                            gb2312Bytes = Encoding.GetEncoding("ISO-8859-1").GetBytes(dr[dc.ColumnName].ToString().Trim());
 
-                            gb2312String = Encoding.GetEncoding("gb2312").GetString(utf8bytes);
+                            gb2312String = Encoding.GetEncoding("gb2312").GetString(gb2312Bytes);
 
                             dr[dc.ColumnName] = gb2312String;
 
@@ -709,7 +710,7 @@ namespace WPFExcelReport
                     dsResult.Tables[0].TableName = TableName;
                 }
 
-                byte[] utf8bytes;
+                byte[] gb2312Bytes;
 
                 string gb2312String;
 
@@ -718,9 +719,9 @@ namespace WPFExcelReport
 
                     foreach (DataColumn dc in dsResult.Tables[TableName].Columns)
                     {
-                        utf8bytes = Encoding.GetEncoding("ISO-8859-1").GetBytes(dr[dc.ColumnName].ToString().Trim());
+                        gb2312Bytes = Encoding.GetEncoding("ISO-8859-1").GetBytes(dr[dc.ColumnName].ToString().Trim());
 
-                        gb2312String = Encoding.GetEncoding("gb2312").GetString(utf8bytes);
+                        gb2312String = Encoding.GetEncoding("gb2312").GetString(gb2312Bytes);
 
                         dr[dc.ColumnName] = gb2312String;
                     }
