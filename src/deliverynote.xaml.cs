@@ -5,7 +5,6 @@ using System.Data;
 using System.Data.OracleClient;
 using System.Windows;
 using System.Windows.Controls;
-using ReflectionStudio.Core.Classes;
 using ReflectionStudio.Core.Events;
 using System.Text;
 

@@ -23,11 +23,3 @@ namespace ReflectionStudio.Core.Events
         }
     }
 }
-
-namespace ReflectionStudio.Core.Classes
-{
-    /// <summary>The window imports this namespace but calls nothing in it.</summary>
-    internal static class NamespaceMarker
-    {
-    }
-}
