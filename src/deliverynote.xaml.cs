@@ -37,7 +37,7 @@ namespace WPFExcelReport
             InitializeComponent();
 
             this.dicParamater = dicParamater;
-            txt1.Text = "任务书编号";
+            lblVKPAUFLFD.Text = "任务书编号";
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
